@@ -5,6 +5,6 @@ internal static class ApplicationConfiguration
         Application.EnableVisualStyles();
         // Must run before any form is created; text then renders with GDI instead of GDI+.
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // System DPI awareness is declared in app.manifest, the .NET Framework way.
     }
 }

@@ -90,7 +90,7 @@ internal sealed class FeriumService
                 var path = Path.Combine(stagedMods, local.Key);
                 if (File.Exists(path))
                 {
-                    await using (var input = File.OpenRead(path))
+                    using (var input = File.OpenRead(path))
                     {
                         if (!Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(input, token))
                             .Equals(local.Value, StringComparison.OrdinalIgnoreCase))
@@ -220,8 +220,8 @@ internal sealed class FeriumService
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-                await using (var input = await http.GetStreamAsync("https://github.com/gorilla-devs/ferium/releases/download/v4.7.1/ferium-windows-msvc.zip", token))
-                await using (var output = File.Create(temporary)) await input.CopyToAsync(output, token);
+                using (var input = await http.GetStreamAsync("https://github.com/gorilla-devs/ferium/releases/download/v4.7.1/ferium-windows-msvc.zip", token))
+                using (var output = File.Create(temporary)) await input.CopyToAsync(output, token);
                 if (!await HashMatchesAsync(temporary, ArchiveHash, token))
                     throw new InvalidDataException("Ferium-Download: SHA-256 stimmt nicht überein.");
                 File.Move(temporary, archive, true);
@@ -241,7 +241,7 @@ internal sealed class FeriumService
 
     private static async Task<bool> HashMatchesAsync(string path, string hash, CancellationToken token)
     {
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         var actual = await System.Security.Cryptography.SHA256.HashDataAsync(stream, token);
         return Convert.ToHexString(actual).Equals(hash, StringComparison.OrdinalIgnoreCase);
     }

@@ -107,7 +107,7 @@ sealed class MinecraftForm : Form
         // URL is kept even if the action then fails.
         try { _settings.MinecraftManifestUrls[Version] = _manifest.Text.Trim(); SettingsStore.Save(_settings); await action(_operation.Token); RefreshMods(false); }
         catch (OperationCanceledException) { _status.Text = "Abgebrochen. Du kannst das Fenster jetzt schließen."; }
-        catch (HttpRequestException exception) when (exception.StatusCode == System.Net.HttpStatusCode.NotFound) { LauncherLogger.Error("Minecraft-Release auf dem Modserver nicht gefunden.", exception); _status.Text = GetMissingReleaseMessage(Version); MessageBox.Show(this, _status.Text, "Minecraft-Modpack noch nicht online", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+        catch (HttpRequestException exception) when (exception.Message.Contains(": 404 (")) { LauncherLogger.Error("Minecraft-Release auf dem Modserver nicht gefunden.", exception); _status.Text = GetMissingReleaseMessage(Version); MessageBox.Show(this, _status.Text, "Minecraft-Modpack noch nicht online", MessageBoxButtons.OK, MessageBoxIcon.Information); }
         catch (Exception exception) { LauncherLogger.Error("Minecraft-Vorgang fehlgeschlagen.", exception); _status.Text = exception.Message; MessageBox.Show(this, exception.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
         finally { _operation.Dispose(); _operation = null; foreach (var control in lockedControls) control.Enabled = true; RefreshFeriumStatus(); }
     }
@@ -186,8 +186,8 @@ sealed class MinecraftForm : Form
             foreach (var file in files)
             {
                 token.ThrowIfCancellationRequested();
-                await using var input = File.OpenRead(file);
-                await using var output = File.Create(Path.Combine(staging, "mods", Path.GetFileName(file)));
+                using var input = File.OpenRead(file);
+                using var output = File.Create(Path.Combine(staging, "mods", Path.GetFileName(file)));
                 await input.CopyToAsync(output, token);
             }
             Directory.Move(staging, target);

@@ -60,7 +60,7 @@ static class MinecraftServers
         using MemoryStream output = new();
         // With no servers list, the root's end tag is dropped, a new one-entry list is appended,
         // and the end tag is written again.
-        if (list < 0) { output.Write(data.AsSpan(..^1)); output.WriteByte(9); Text(output, "servers"); output.WriteByte(10); Number(output, 1); server.WriteTo(output); output.WriteByte(0); }
+        if (list < 0) { output.Write(data.AsSpan(0, data.Length - 1)); output.WriteByte(9); Text(output, "servers"); output.WriteByte(10); Number(output, 1); server.WriteTo(output); output.WriteByte(0); }
         else { output.Write(data.AsSpan(0, list)); Number(output, checked(count + 1)); output.Write(data.AsSpan(list + 4, after - list - 4)); server.WriteTo(output); output.Write(data.AsSpan(after)); }
         return output.ToArray();
     }

@@ -114,7 +114,7 @@ internal sealed class MinecraftSetupService:IDisposable
   status.Report("Separates Ferium-Profil wird eingerichtet und Mods werden erfasst…");
   var ferium=new FeriumService(
    (exe,arguments,cancellation)=>RunAsync(exe,arguments,instance,cancellation));
-  await ferium.PrepareCoreAsync(executable,instance,version,initialize:false,token);
+  await ferium.PrepareCoreAsync(executable,instance,version,upgrade:false,token);
  }
  internal static void RegisterProfile(string root,string instance,string version,string loader,string title,string java){RegisterNamedProfile(root,instance,version,loader,title,java,"zalmemex-"+version);}
  internal static void RegisterNamedProfile(string root,string instance,string version,string loader,string title,string java,string key)
@@ -172,7 +172,7 @@ internal sealed class MinecraftSetupService:IDisposable
   var uri=new Uri(url); var allowed=uri.Scheme=="https"&&(uri.Host is "piston-meta.mojang.com" or "launcher.mojang.com" or "piston-data.mojang.com" or "api.adoptium.net" or "github.com" or "maven.neoforged.net" or "packs.example");
   if(!allowed)throw new HttpRequestException("Setup-Download von unzulässigem Host blockiert: "+uri.Host);
   Directory.CreateDirectory(Path.GetDirectoryName(destination)!); using var response=await _http.GetAsync(uri,HttpCompletionOption.ResponseHeadersRead,token); response.EnsureSuccessStatusCode();
-  await using var source=await response.Content.ReadAsStreamAsync(token); await using var file=File.Create(destination);
+  using var source=await response.Content.ReadAsStreamAsync(token); using var file=File.Create(destination);
   var alg=sha1?System.Security.Cryptography.SHA1.Create():null; var sha256=sha1?null:System.Security.Cryptography.SHA256.Create(); var buffer=new byte[1024*1024]; int read;
   // Hashing happens while streaming, so a 1 MiB buffer bounds memory whatever the file size.
   while((read=await source.ReadAsync(buffer,token))>0){token.ThrowIfCancellationRequested();await file.WriteAsync(buffer.AsMemory(0,read),token);alg?.TransformBlock(buffer,0,read,null,0);sha256?.TransformBlock(buffer,0,read,null,0);}

@@ -23,7 +23,7 @@ internal sealed class ModSyncService : IDisposable
     {
         // Redirects are off so a response can never lead to a host that IsPermittedEndpoint has
         // not checked; the long timeout covers large pack downloads.
-        _http = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(30) };
+        _http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(30) };
         _game = game;
         _stateFile = stateFile ?? LauncherPaths.StateFile;
     }
@@ -34,7 +34,7 @@ internal sealed class ModSyncService : IDisposable
         LauncherLogger.Info($"Verwendete Manifest-URL: {uri}");
         using var response = await _http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, token);
         response.EnsureSuccessStatusCode();
-        await using var stream = await response.Content.ReadAsStreamAsync(token);
+        using var stream = await response.Content.ReadAsStreamAsync(token);
         // Manifest JSON is read case-insensitively, so "modpackVersion" and "ModpackVersion" bind
         // alike.
         var manifest = await JsonSerializer.DeserializeAsync<ModManifest>(stream, JsonOptions, token);
@@ -192,9 +192,9 @@ internal sealed class ModSyncService : IDisposable
             throw new InvalidDataException($"Der Server meldet eine unerwartete Dateigröße ({announced} statt {expectedSize} Bytes).");
         }
 
-        await using var input = await response.Content.ReadAsStreamAsync(token);
+        using var input = await response.Content.ReadAsStreamAsync(token);
         // CreateNew fails if the file exists instead of appending to or overwriting it.
-        await using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, BufferSize, true);
+        using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, BufferSize, true);
         var buffer = new byte[BufferSize];
         long received = 0;
         while (true)
@@ -229,7 +229,7 @@ internal sealed class ModSyncService : IDisposable
 
     private static async Task<string> ComputeSha256Async(string path, CancellationToken token)
     {
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         var hash = await SHA256.HashDataAsync(stream, token);
         // Lowercase hex, compared case-insensitively with the manifest hash.
         return Convert.ToHexString(hash).ToLowerInvariant();

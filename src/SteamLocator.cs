@@ -25,7 +25,7 @@ internal static class SteamLocator
                         System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                     {
                         // VDF stores backslashes doubled, so "D:\\\\Games" becomes "D:\\Games".
-                        var path = match.Groups[1].Value.Replace("\\\\", "\\", StringComparison.Ordinal);
+                        var path = match.Groups[1].Value.Replace("\\\\", "\\");
                         candidates.Add(Path.Combine(path, "steamapps", "common", "7 Days To Die", "7DaysToDie.exe"));
                     }
                 }
