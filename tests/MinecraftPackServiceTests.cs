@@ -5,7 +5,7 @@ namespace WeldeLor.Tests;
 public class MinecraftPackServiceTests
 {
     private static string Mods(string folder) => Path.Combine(folder, "mods");
-    private static string[] Jars(string folder) => Directory.GetFiles(Mods(folder), "*.jar").Select(Path.GetFileName).OrderBy(name => name).ToArray()!;
+    private static string[] Jars(string folder) => Directory.GetFiles(Mods(folder), "*.jar").Select(Path.GetFileName).OrderBy(name => name).ToArray();
 
     /// <summary>A player instance with two mods and the tools folder holding the Ferium stand-in.</summary>
     private static (string Source, MinecraftSetupService Setup) Source()

@@ -37,11 +37,12 @@ public class SevenDaysTests
     [Fact]
     public void SelectedBranchComesFromTheAppManifest()
     {
-        var exe = Game(TestEnvironment.Temp(), "alpha21");
+        var library = TestEnvironment.Temp();
+        var exe = Game(library, "alpha21");
         Assert.Equal("alpha21", SteamLocator.GetSelectedBranch(exe));
-        Game(Path.Combine(exe, "..", "..", "..", ".."), "");
+        Game(library, "");
         Assert.Equal("public", SteamLocator.GetSelectedBranch(exe));
-        File.Delete(Path.Combine(exe, "..", "..", "..", "appmanifest_251570.acf"));
+        File.Delete(Path.Combine(library, "steamapps", "appmanifest_251570.acf"));
         Assert.Equal("nicht prüfbar", SteamLocator.GetSelectedBranch(exe));
     }
 

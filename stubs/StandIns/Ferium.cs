@@ -81,7 +81,7 @@ internal static class Ferium
 
     private static bool Readable(string jar)
     {
-        try { using (var archive = ZipFile.OpenRead(jar)) return archive.Entries.Count >= 0; }
+        try { using (var archive = ZipFile.OpenRead(jar)) _ = archive.Entries.Count; return true; }
         catch (InvalidDataException) { return false; }
     }
 }
