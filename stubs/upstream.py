@@ -36,7 +36,6 @@ def build(standin):
 
     def serve(url, data):
         served[url] = data if isinstance(data, bytes) else data.encode()
-        return served[url]
 
     versions, metadata = [], []
     for game, loaders in WORLDS.items():
