@@ -64,8 +64,7 @@ public class MinecraftFormTests
         var instance = Instance("26.3");
         Directory.CreateDirectory(Path.Combine(instance, "mods"));
         File.WriteAllText(Path.Combine(instance, "loader-profile.txt"), "neoforge-26.3.2\n");
-        Directory.CreateDirectory(Path.Combine(MinecraftRoot, "versions", "neoforge-26.3.2"));
-        File.WriteAllText(Path.Combine(MinecraftRoot, "versions", "neoforge-26.3.2", "neoforge-26.3.2.json"), "{\"id\":\"neoforge-26.3.2\",\"inheritsFrom\":\"26.3\"}");
+        TestEnvironment.Loader(MinecraftRoot, "neoforge-26.3.2", "26.3");
         File.WriteAllText(Path.Combine(MinecraftRoot, "launcher_profiles.json"), "{\"profiles\":{},\"settings\":{\"locale\":\"de-de\"}}");
         using var form = World(0);
 

@@ -9,12 +9,6 @@ public class MinecraftSetupServiceTests
 {
     private static string Sha1(byte[] data) { using var sha = SHA1.Create(); return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
 
-    private static void Loader(string root, string id, string game)
-    {
-        Directory.CreateDirectory(Path.Combine(root, "versions", id));
-        File.WriteAllText(Path.Combine(root, "versions", id, id + ".json"), new JsonObject { ["id"] = id, ["inheritsFrom"] = game }.ToJsonString());
-    }
-
     /// <summary>Mojang's metadata, NeoForge's maven and nothing else, answered without a network.</summary>
     private sealed class Upstream : HttpMessageHandler
     {
@@ -39,7 +33,7 @@ public class MinecraftSetupServiceTests
     public void LoaderMustBeInstalledForTheChosenWorld()
     {
         var root = TestEnvironment.Temp();
-        Loader(root, "neoforge-21.4.156", "1.21.4");
+        TestEnvironment.Loader(root, "neoforge-21.4.156", "1.21.4");
         File.WriteAllText(Path.Combine(root, "versions", "neoforge-21.4.156", "neoforge-21.4.9.json"), new JsonObject { ["id"] = "neoforge-21.4.156", ["inheritsFrom"] = "1.21.4" }.ToJsonString());
 
         MinecraftSetupService.ValidateLoader(root, "1.21.4", "neoforge-21.4.156");
@@ -53,7 +47,7 @@ public class MinecraftSetupServiceTests
     {
         var root = TestEnvironment.Temp();
         var instance = TestEnvironment.Temp();
-        Loader(root, "neoforge-21.4.156", "1.21.4");
+        TestEnvironment.Loader(root, "neoforge-21.4.156", "1.21.4");
         var original = "{\"profiles\":{\"zalmemex-test-1.21.4\":{\"gameDir\":\"" + instance.ToUpperInvariant() + "\",\"icon\":\"Grass\",\"lastUsed\":\"2026-01-01\"},\"vanilla\":{\"type\":\"latest-release\"}},\"settings\":{\"locale\":\"de_DE\"}}";
         File.WriteAllText(Path.Combine(root, "launcher_profiles.json"), original);
 
@@ -77,8 +71,8 @@ public class MinecraftSetupServiceTests
     {
         var root = TestEnvironment.Temp();
         string Mods(string folder) { Directory.CreateDirectory(Path.Combine(folder, "mods")); TestEnvironment.Jar(Path.Combine(folder, "mods", "a.jar")); return Path.Combine(folder, "mods"); }
-        Loader(root, "neoforge-26.3.1", "26.3");
-        Loader(root, "neoforge-21.4.156", "1.21.4");
+        TestEnvironment.Loader(root, "neoforge-26.3.1", "26.3");
+        TestEnvironment.Loader(root, "neoforge-21.4.156", "1.21.4");
         Assert.Null(MinecraftSetupService.FindLocalMods(root, "1.21.4"));
         var fallback = Mods(Path.Combine(root, "instances", "smarthome-1.21.4"));
 

@@ -46,6 +46,13 @@ internal static class TestEnvironment
         return buffer.ToArray();
     }
 
+    /// <summary>An installed NeoForge version profile in a launcher folder.</summary>
+    internal static void Loader(string root, string id, string game)
+    {
+        Directory.CreateDirectory(Path.Combine(root, "versions", id));
+        File.WriteAllText(Path.Combine(root, "versions", id, id + ".json"), $"{{\"id\":\"{id}\",\"inheritsFrom\":\"{game}\"}}");
+    }
+
     internal static void Jar(string path, string content = "mod") => File.WriteAllBytes(path, Zip(("META-INF/MANIFEST.MF", content)));
 
     internal static string Sha256(byte[] data) { using var sha = SHA256.Create(); return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
