@@ -56,8 +56,8 @@ static class MinecraftPackService
     {
         if (!Regex.IsMatch(gameVersion, @"^(?:1\.)?\d+\.\d+$")) throw new InvalidDataException("Nicht unterstützte Minecraft-Version.");
         // NeoForge versions drop the leading "1.", so "1.21.4" matches versions starting with
-        // "21.4." and "26.3" matches "26.3.".
-        string minor = gameVersion.StartsWith("1.", StringComparison.Ordinal) ? gameVersion[2..] : gameVersion;
+        // "21.4.", "1.21" (patch 0) matches "21.0." and "26.3" matches "26.3.".
+        string minor = gameVersion.StartsWith("1.", StringComparison.Ordinal) ? gameVersion[2..] + (gameVersion.Count(c => c == '.') == 1 ? ".0" : "") : gameVersion;
         string prefix = minor + ".";
         // Betas are sorted by their numeric part only, so "21.4.10-beta" ranks above "21.4.9".
         return XDocument.Parse(xml).Descendants("version").Select(node => node.Value)

@@ -42,8 +42,9 @@ static class MinecraftServers
             byte type = r.Byte(); if (type == 0) break; string name = r.Text();
             if (name != "servers") { r.Skip(type, 0); continue; }
             // list marks the position of the 4-byte element count. Only a single list of compounds
-            // named "servers" is accepted.
-            if (list >= 0 || type != 9 || r.Byte() != 10) throw new InvalidDataException("Ungültige servers-Liste."); list = r.Position; count = r.Count();
+            // named "servers" is accepted; the game saves an empty one with element type 0.
+            if (list >= 0 || type != 9) throw new InvalidDataException("Ungültige servers-Liste."); byte element = r.Byte(); list = r.Position; count = r.Count();
+            if (element != 10 && (element != 0 || count != 0)) throw new InvalidDataException("Ungültige servers-Liste.");
             for (int i = 0; i < count; i++)
             {
                 // Addresses are compared case-insensitively, so an existing entry differing only
@@ -61,7 +62,7 @@ static class MinecraftServers
         // With no servers list, the root's end tag is dropped, a new one-entry list is appended,
         // and the end tag is written again.
         if (list < 0) { output.Write(data.AsSpan(0, data.Length - 1)); output.WriteByte(9); Text(output, "servers"); output.WriteByte(10); Number(output, 1); server.WriteTo(output); output.WriteByte(0); }
-        else { output.Write(data.AsSpan(0, list)); Number(output, checked(count + 1)); output.Write(data.AsSpan(list + 4, after - list - 4)); server.WriteTo(output); output.Write(data.AsSpan(after)); }
+        else { output.Write(data.AsSpan(0, list - 1)); output.WriteByte(10); Number(output, checked(count + 1)); output.Write(data.AsSpan(list + 4, after - list - 4)); server.WriteTo(output); output.Write(data.AsSpan(after)); }
         return output.ToArray();
     }
 

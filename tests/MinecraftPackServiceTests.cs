@@ -33,10 +33,11 @@ public class MinecraftPackServiceTests
     [Fact]
     public void LoaderVersionsAreFilteredByWorldAndOrderedByNumber()
     {
-        var xml = "<metadata><versioning><versions>" + string.Concat(new[] { "21.4.9", "21.4.10-beta", "21.4.156", "21.1.77", "26.3.1", "21.4.2-rc", "21.4.156" }.Select(version => $"<version>{version}</version>")) + "</versions></versioning></metadata>";
+        var xml = "<metadata><versioning><versions>" + string.Concat(new[] { "21.4.9", "21.4.10-beta", "21.4.156", "21.1.77", "21.0.167", "26.3.1", "21.4.2-rc", "21.4.156" }.Select(version => $"<version>{version}</version>")) + "</versions></versioning></metadata>";
 
         Assert.Equal(new[] { "neoforge-21.4.156", "neoforge-21.4.10-beta", "neoforge-21.4.9" }, MinecraftPackService.ParseLoaderVersions(xml, "1.21.4"));
         Assert.Equal(new[] { "neoforge-26.3.1" }, MinecraftPackService.ParseLoaderVersions(xml, "26.3"));
+        Assert.Equal(new[] { "neoforge-21.0.167" }, MinecraftPackService.ParseLoaderVersions(xml, "1.21"));
         Assert.Throws<InvalidDataException>(() => MinecraftPackService.ParseLoaderVersions(xml, "1.21.4-pre1"));
     }
 

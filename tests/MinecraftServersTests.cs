@@ -35,6 +35,8 @@ public class MinecraftServersTests
         Assert.Equal(Servers(("Alex & Sam – Alte Welt", OldWorld)), MinecraftServers.AddServer(new byte[] { 10, 0, 0, 0 }, "1.21.4"));
         Assert.Equal(Servers(("Andere", "other.example:25565"), ("Selvotia – Aktuelle Welt", "minecraft.selvotia.example:25566")),
             MinecraftServers.AddServer(Servers(("Andere", "other.example:25565")), "26.3"));
+        var emptied = Servers(); emptied[13] = 0; // the game saves an emptied list with element type 0
+        Assert.Equal(Servers(("Alex & Sam – Alte Welt", OldWorld)), MinecraftServers.AddServer(emptied, "1.21.4"));
         var present = Servers(("Eigener Name", OldWorld.ToUpperInvariant()));
         Assert.Same(present, MinecraftServers.AddServer(present, "1.21.4"));
     }
@@ -45,6 +47,8 @@ public class MinecraftServersTests
         var list = Servers(("Andere", "other.example:25565"));
         Assert.Throws<InvalidDataException>(() => MinecraftServers.AddServer(list.Take(list.Length - 1).ToArray(), "1.21.4"));
         Assert.Throws<InvalidDataException>(() => MinecraftServers.AddServer(list.Concat(new byte[] { 0 }).ToArray(), "1.21.4"));
+        var untyped = list.ToArray(); untyped[13] = 0;
+        Assert.Throws<InvalidDataException>(() => MinecraftServers.AddServer(untyped, "1.21.4"));
         Assert.Throws<ArgumentException>(() => MinecraftServers.AddServer(list, "1.20"));
 
         var instance = TestEnvironment.Temp();
