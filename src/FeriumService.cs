@@ -220,7 +220,7 @@ internal sealed class FeriumService
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-                using (var input = await http.GetStreamAsync("https://github.com/gorilla-devs/ferium/releases/download/v4.7.1/ferium-windows-msvc.zip", token))
+                using (var input = await http.GetStreamAsync($"https://github.com/gorilla-devs/ferium/releases/download/v{ToolVersion}/ferium-windows-msvc.zip", token))
                 using (var output = File.Create(temporary)) await input.CopyToAsync(output, token);
                 if (!await HashMatchesAsync(temporary, ArchiveHash, token))
                     throw new InvalidDataException("Ferium-Download: SHA-256 stimmt nicht überein.");

@@ -31,7 +31,7 @@ sealed class MinecraftForm : Form
         root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         // Row 5 holds the mod list and takes all the leftover height; every other row sizes to its
         // content.
-        for (var row = 0; row < 11; row++) root.RowStyles.Add(new RowStyle(row == 5 ? SizeType.Percent : SizeType.AutoSize, row == 5 ? 100 : 0));
+        for (var row = 0; row < root.RowCount; row++) root.RowStyles.Add(new RowStyle(row == 5 ? SizeType.Percent : SizeType.AutoSize, row == 5 ? 100 : 0));
         root.Controls.Add(new Label { Text = "MINECRAFT / SELVOTIA", AutoSize = true, Font = new Font(Font.FontFamily, 20, FontStyle.Bold) });
         root.Controls.Add(new Label { Text = "Eigene Instanz • bestehende Installationen bleiben unverändert • zurück über Fenster schließen", AutoSize = true });
         _profile.Items.AddRange(new object[] { "Aktuelle Welt — Minecraft 26.3", "Jonas & Lea – Alte Welt — Minecraft 1.21.4" });
@@ -57,7 +57,7 @@ sealed class MinecraftForm : Form
         var feriumBox = new GroupBox { Text = "Ferium & Auto-Update · optional, pro Welt", AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(12) };
         var feriumLayout = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Top, ColumnCount = 1, RowCount = 3 };
         feriumLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        for (var row = 0; row < 3; row++) feriumLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        for (var row = 0; row < feriumLayout.RowCount; row++) feriumLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         feriumLayout.Controls.Add(_feriumStatus);
         feriumLayout.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(860, 0), Text = "Für den gemeinsamen Server: „Modpack aktualisieren“ lädt den veröffentlichten Stand. Ferium lädt eigenständig neuere Mods; der Server wird dabei nicht aktualisiert." });
         var feriumButtons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, WrapContents = true };

@@ -27,7 +27,7 @@ internal sealed class MinecraftSetupService:IDisposable
  internal async Task<string> EnsureFeriumAsync(IProgress<string> status,CancellationToken token)
  { var dir=Path.Combine(_tools,"ferium-"+FeriumVersion);var exe=Path.Combine(dir,"ferium.exe"); if(File.Exists(exe))return exe;
    status.Report("Ferium wird heruntergeladen und geprüft…");
-   await InstallZipAsync("https://github.com/gorilla-devs/ferium/releases/download/v4.7.1/ferium-windows-msvc.zip",FeriumHash,dir,token);
+   await InstallZipAsync($"https://github.com/gorilla-devs/ferium/releases/download/v{FeriumVersion}/ferium-windows-msvc.zip",FeriumHash,dir,token);
    if(!File.Exists(exe))throw new InvalidDataException("Das Ferium-Archiv enthält keine ferium.exe.");
    return exe; }
  internal async Task<string> EnsureJavaAsync(int major,IProgress<string> status,CancellationToken token)

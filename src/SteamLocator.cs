@@ -75,7 +75,7 @@ internal static class SteamLocator
 
     public static void OpenGamePage() => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
     {
-        FileName = "steam://nav/games/details/251570",
+        FileName = "steam://nav/games/details/" + SevenDaysToDieAppId,
         UseShellExecute = true
     });
 
