@@ -102,7 +102,7 @@ internal sealed class GuideForm : Form
         };
         // Text must be set before this step. Selecting the first heading.Length characters works
         // because the heading is the start of Text. A heading with a line break would still be
-        // counted correctly, since the joint uses "\n" and the RichTextBox normalises line ends.
+        // counted correctly, since the join uses "\n" and the RichTextBox normalises line ends.
         box.Select(0, heading.Length);
         box.SelectionFont = new Font(box.Font, FontStyle.Bold);
         // Collapses the selection to the start so the page opens without highlighted text and with
