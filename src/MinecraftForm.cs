@@ -142,7 +142,6 @@ sealed class MinecraftForm : Form
         _settings.MinecraftAutoUpdates[Version] = enabled;
         SettingsStore.Save(_settings);
         _status.Text = $"Auto-Update für {WorldTitle}: {(enabled ? "aktiviert" : "deaktiviert")}. Manuelle Updates bleiben möglich.";
-        await Task.CompletedTask;
     }
     Task RemoveFeriumAsync(CancellationToken token)
     {
@@ -283,7 +282,7 @@ sealed class MinecraftForm : Form
     }
     void RefreshMods(bool updateStatus = true)
     {
-        // The list shows file names sorted ordinally-by-default comparer. An instance without a
+        // The list shows file names sorted with the default string comparer. An instance without a
         // mods folder gives an empty list and a count of 0.
         _mods.Items.Clear(); var modsDir = Path.Combine(Instance, "mods"); if (Directory.Exists(modsDir)) _mods.Items.AddRange(Directory.GetFiles(modsDir, "*.jar").Select(Path.GetFileName).OrderBy(name => name).Cast<object>().ToArray()); if (updateStatus) _status.Text = $"{WorldTitle} · {_mods.Items.Count} Mods · {Instance}\nNeuer PC: „Auf diesem PC einrichten“. Vorhandene Mods: „Lokal übernehmen“. Die Welt selbst wird nicht mitgeliefert.";
     }

@@ -183,12 +183,12 @@ internal sealed class MinecraftPackForm : Form
         var release = _release.Text.Trim();
         // The export runs off the UI thread; the token is checked once before it starts and is not
         // passed into the export.
-        var state = await Task.Run(() =>
+        var exported = await Task.Run(() =>
         {
             token.ThrowIfCancellationRequested();
             // The release number is passed in as typed, apart from trimming.
             return MinecraftPackService.ExportRelease(_draft, output, _version, loader, release);
         }, token);
-        _status.Text = $"Release exportiert: {state}. Noch nicht online! Nach Freigabe auf den Modserver übertragen; Spieler können dann „Modpack aktualisieren“ verwenden.";
+        _status.Text = $"Release exportiert: {exported}. Noch nicht online! Nach Freigabe auf den Modserver übertragen; Spieler können dann „Modpack aktualisieren“ verwenden.";
     }
 }
