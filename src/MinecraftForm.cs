@@ -276,7 +276,7 @@ sealed class MinecraftForm : Form
         // unchanged.
         if (MessageBox.Show(this, "Bitte Minecraft vollständig schließen, bevor die Serverliste ergänzt wird. Ist das Spiel geschlossen?", Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return Task.CompletedTask;
         // When java-path.txt is missing, null is passed as the Java path.
-        var java = Path.Combine(Instance, "java-path.txt"); MinecraftSetupService.RegisterProfile(MinecraftRoot, Instance, Version, loader, ProfileTitle, File.Exists(java) ? File.ReadAllText(java).Trim() : null);
+        var savedJavaPath = Path.Combine(Instance, "java-path.txt"); MinecraftSetupService.RegisterProfile(MinecraftRoot, Instance, Version, loader, ProfileTitle, File.Exists(savedJavaPath) ? File.ReadAllText(savedJavaPath).Trim() : null);
         _status.Text = $"Profil „{ProfileTitle}“ eingerichtet. Server {MinecraftServers.Address(Version)} steht im Spiel unter Mehrspieler bereit.";
         return Task.CompletedTask;
     }
